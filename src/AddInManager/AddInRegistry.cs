@@ -328,7 +328,7 @@ namespace AddInManager
 		{
 			string favoritesPath="Software\\Microsoft\\Windows\\CurrentVersion\\Applets\\Regedit\\Favorites";
 			// Writes the full key path as a Regedit favorite before starting regedit.exe.
-			RegistryKey favorites=Registry.CurrentUser.OpenSubKey(favoritesPath, true);
+			RegistryKey favorites=Registry.CurrentUser.CreateSubKey(favoritesPath);
 
 			// Hives not listed here leave regPath without a hive prefix.
 			if(hive==Registry.CurrentUser)
