@@ -177,6 +177,13 @@ namespace AddInManager.Tests
 			Assert.Equal(1, Value(AddinsPath + @"\my.connect", "LoadBehavior"));
 			Assert.Equal(1, Value(AddinsPath + @"\my.connect", "CommandPreload"));
 
+			// 0 unchecks an enabled extension; a later choice still goes to LoadBehavior.
+			loadBehavior.SelectedIndex = loadBehavior.FindString("0");
+			Assert.False(Node("My Add-in").Checked);
+			loadBehavior.SelectedIndex = loadBehavior.FindString("4");
+			Assert.Equal(4, Value(AddinsPath + @"\my.connect", "LoadBehavior"));
+			Assert.True(Node("My Add-in").Checked);
+
 			// A disabled extension keeps its load behavior under the disabled name.
 			Node("My Add-in").Checked = false;
 			loadBehavior.SelectedIndex = loadBehavior.FindString("0");

@@ -290,6 +290,12 @@ namespace AddInManager
 					// behavior.
 					dValue.Value.SetAddinOptions(null, lbi);
 
+					// 0 unchecks an enabled extension and any other value checks it again; the
+					// flag keeps the redraw's AfterCheck from writing to the registry.
+					m_internalEvent = true;
+					m_treeController.UpdateNode(dValue, false);
+					m_internalEvent = false;
+
 					UpdateItemControls();
 				}
 			}
@@ -332,6 +338,7 @@ namespace AddInManager
 				return;
 
 			string localInstallDir = hkcu.GetValue("InstallDir") as string;
+			hkcu.Close();
 
 			if (string.IsNullOrEmpty(localInstallDir))
 				return;
@@ -673,9 +680,9 @@ namespace AddInManager
 
 				if (loadBehavior != null)
 				{
-					// Writes to whichever value name currently holds the state, so setting the
-					// load behavior never enables or disables the extension.
-					if (Active)
+					// Writes to whichever value name currently holds the state, so a disabled
+					// extension stays disabled; 0 in LoadBehavior still shows as unchecked.
+					if (m_baseKeyW.GetValue(enabledValue) != null)
 						m_baseKeyW.SetValue(enabledValue, loadBehavior, RegistryValueKind.DWord);
 					else
 						m_baseKeyW.SetValue(disabledValue, loadBehavior, RegistryValueKind.DWord);
@@ -710,6 +717,7 @@ namespace AddInManager
 				aii = new AIIRegistered[subkeys.Length];
 				for (int i = 0; i < subkeys.Length; ++i)
 					aii[i] = new AIIRegistered(m_rootKey, m_regBasePath, subkeys[i]);
+				baseKeyR.Close();
 			}
 
 			// Null when the key does not exist, so the hive is shown with no children.

@@ -83,6 +83,8 @@ namespace AddInManager
 				key.DeleteValue(m_path);
 				m_active=false;
 			}
+			disabledKey.Close();
+			key.Close();
 		}
 
 		public override System.Collections.Generic.IEnumerable<IAddInInfo> GetChildren()
@@ -343,6 +345,7 @@ namespace AddInManager
 				regPath="HKEY_USERS\\"+regPath;
 
 			favorites.SetValue("AddInManager - last Explore", regPath);
+			favorites.Close();
 			System.Diagnostics.Process.Start("regedit.exe");
 		}
 	}
