@@ -333,12 +333,12 @@ namespace AddInManager
 
 			// InstallDir is read only from the machine-wide key; when it is absent or empty
 			// nothing is started.
-			RegistryKey hkcu = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\VisualStudio\" + vsVersion);
-			if (hkcu == null)
+			RegistryKey hklm = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\VisualStudio\" + vsVersion);
+			if (hklm == null)
 				return;
 
-			string localInstallDir = hkcu.GetValue("InstallDir") as string;
-			hkcu.Close();
+			string localInstallDir = hklm.GetValue("InstallDir") as string;
+			hklm.Close();
 
 			if (string.IsNullOrEmpty(localInstallDir))
 				return;
