@@ -103,7 +103,7 @@ namespace AddInManager
 			bnRefresh.TabIndex = 2;
 			bnRefresh.Text = "Refresh";
 			bnRefresh.UseVisualStyleBackColor = true;
-			bnRefresh.Click += new System.EventHandler(this.cbRefresh_Click);
+			bnRefresh.Click += new System.EventHandler(this.bnRefresh_Click);
 
 			this.tvAddIns.Anchor = ((AnchorStyles)(((AnchorStyles.Top | AnchorStyles.Bottom) 
 						| AnchorStyles.Left) 
@@ -224,7 +224,7 @@ namespace AddInManager
 
 
 		#region Event Handlers
-		private void cbRefresh_Click(object sender, EventArgs e)
+		private void bnRefresh_Click(object sender, EventArgs e)
 		{
 			RefreshTree();
 		}
