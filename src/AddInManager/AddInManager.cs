@@ -596,9 +596,6 @@ namespace AddInManager
 				if (!string.IsNullOrEmpty(friendlyName))
 					m_text = friendlyName;
 
-				object addinLoadBehaviour = m_baseKeyR.GetValue("LoadBehavior");
-				int loadBehaviour = Convert.ToInt32(addinLoadBehaviour);
-
 				m_active = Active;
 			}
 		}
@@ -609,7 +606,7 @@ namespace AddInManager
 			{
 				// A missing value converts to 0, so an extension without LoadBehavior shows as
 				// disabled.
-				object addinLoadBehaviour = m_baseKeyR.GetValue("LoadBehavior");
+				object addinLoadBehaviour = m_baseKeyR.GetValue(enabledValue);
 				int loadBehaviour = Convert.ToInt32(addinLoadBehaviour);
 
 				return loadBehaviour != 0;
