@@ -230,7 +230,7 @@ namespace AddInManager
 		}
 		private void linkSelected_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
 		{
-			DTreeNode<IAddInInfo> dValue = m_treeController.SelectedNode as DTreeNode<IAddInInfo>;
+			DTreeNode<IAddInInfo> dValue = m_treeController.SelectedNode;
 
 			if (dValue != null)
 				dValue.Value.Explore();
@@ -275,7 +275,7 @@ namespace AddInManager
 			if (m_internalEvent)
 				return;
 
-			DTreeNode<IAddInInfo> dValue = m_treeController.SelectedNode as DTreeNode<IAddInInfo>;
+			DTreeNode<IAddInInfo> dValue = m_treeController.SelectedNode;
 
 			if (dValue != null)
 			{
@@ -305,7 +305,7 @@ namespace AddInManager
 			if (m_internalEvent)
 				return;
 
-			DTreeNode<IAddInInfo> dValue = m_treeController.SelectedNode as DTreeNode<IAddInInfo>;
+			DTreeNode<IAddInInfo> dValue = m_treeController.SelectedNode;
 
 			if (dValue != null)
 			{
@@ -317,7 +317,7 @@ namespace AddInManager
 		}
 		private void linkResetAddin_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
 		{
-			DTreeNode<IAddInInfo> dValue = m_treeController.SelectedNode as DTreeNode<IAddInInfo>;
+			DTreeNode<IAddInInfo> dValue = m_treeController.SelectedNode;
 
 			if (dValue == null)
 				return;
@@ -399,7 +399,7 @@ namespace AddInManager
 		}
 		private void UpdateItemControls()
 		{
-			DTreeNode<IAddInInfo> dValue = m_treeController.SelectedNode as DTreeNode<IAddInInfo>;
+			DTreeNode<IAddInInfo> dValue = m_treeController.SelectedNode;
 
 			if (dValue != null)
 			{
